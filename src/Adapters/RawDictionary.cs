@@ -1,0 +1,82 @@
+/*
+ * Finds where a game dictionary class keeps its entry array and count by asking IL2CPP for field
+ * offsets, and refuses to build a reader when either offset is not positive. IsEntryArray checks
+ * an array class against the expected entry layout: each element is EntrySize bytes, with key
+ * KeyAt bytes and value ValueAt bytes past hashCode.
+ */
+using HarmonyLib;
+using Il2CppInterop.Runtime;
+using UnityEngine;
+
+namespace StorageHub.Adapters;
+
+// A game dictionary read through its internal entry array, with the layout of that array checked by its fields' offsets.
+internal sealed class RawDictionary
+{
+    /// <summary>
+    /// Example: each element is 24 bytes, with key 8 bytes after hashCode and value 16 bytes after
+    /// it.
+    /// </summary>
+    private const int EntrySize = 16 + 8;
+    private const int KeyAt = 8;
+    private const int ValueAt = KeyAt + KeyAt;
+
+    private readonly nint _class;
+    private readonly int _entriesOffset;
+    private readonly int _countOffset;
+
+    private nint _entriesClass;
+
+    private RawDictionary(nint dictionaryClass, int entriesOffset, int countOffset)
+    {
+        _class = dictionaryClass;
+        _entriesOffset = entriesOffset;
+        _countOffset = countOffset;
+    }
+
+    public static RawDictionary? Learn(nint dictionaryClass)
+    {
+        if (dictionaryClass == IntPtr.Zero)
+        {
+            return null;
+        }
+        var entries = FieldOffset(dictionaryClass, "_entries");
+        var count = FieldOffset(dictionaryClass, "_count");
+        // A missing field gives -1, and an offset of 0 is refused as well.
+        if (entries <= 0 || count <= 0)
+        {
+            return null;
+        }
+        return new RawDictionary(dictionaryClass, entries, count);
+    }
+
+    // The element size and the offsets of the element's fields must match the layout this reader expects.
+    private static bool IsEntryArray(nint arrayClass)
+    {
+        if (IL2CPP.il2cpp_array_element_size(arrayClass) != EntrySize)
+        {
+            return false;
+        }
+        var elementClass = IL2CPP.il2cpp_class_get_element_class(arrayClass);
+        if (elementClass == IntPtr.Zero)
+        {
+            return false;
+        }
+        var first = FieldOffset(elementClass, "hashCode");
+        // hashCode must sit at 0 or at two pointer sizes, which is 16 in a 64-bit process; key and
+        // value are then measured from it.
+        if (first != 0 && first != 2 * IntPtr.Size)
+        {
+            return false;
+        }
+        return FieldOffset(elementClass, "key") == first + KeyAt
+            && FieldOffset(elementClass, "value") == first + ValueAt;
+    }
+
+    public static int FieldOffset(nint klass, string name)
+    {
+        var field = IL2CPP.GetIl2CppField(klass, name);
+        // The offset is cast to int, and -1 marks a field the class does not have.
+        return field == IntPtr.Zero ? -1 : (int)IL2CPP.il2cpp_field_get_offset(field);
+    }
+}
