@@ -252,7 +252,7 @@ internal sealed class DeliveryPutAway
     {
         // When the read is not Ready, the localized text becomes the answer, which is still noted
         // and shown on the page.
-        if (_game.Read(requireAction: true) is not InventoryRead.Ready ready)
+        if (_game.Read(withClocks: true) is not InventoryRead.Ready ready)
             return Texts.DeliveryUnread.Pick(GameLanguage.IsChinese());
 
         // The owners are read again now rather than reusing _held, so the plan sees the stacks as

@@ -795,7 +795,7 @@ internal sealed class GameStorages
             var rack = IsMaterialRack(config, homes[i]);
             storages.Add(new Storage(
                 homes[i].InstanceId, labels[i], StorageKind.Furniture, DroneBayOf(homes[i]),
-                MaterialRack: rack, MaterialRackRobotPutOff: rack && IsRobotPutOff(homes[i])));
+                IsMaterialRack: rack, IsRobotPutOff: rack && IsRobotPutOff(homes[i])));
         }
         // Kept separate rather than counted among the furniture above, so selecting this storage
         // can take whatever its slots hold and nothing else in the house.

@@ -5,6 +5,7 @@
  */
 using BepInEx.Configuration;
 using BepInEx.Logging;
+using ExiledToolkit;
 
 namespace StorageHub.Adapters;
 

@@ -4,6 +4,7 @@
  * an array class against the expected entry layout: each element is EntrySize bytes, with key
  * KeyAt bytes and value ValueAt bytes past hashCode.
  */
+using System.Runtime.InteropServices;
 using HarmonyLib;
 using Il2CppInterop.Runtime;
 using UnityEngine;
@@ -20,6 +21,11 @@ internal sealed class RawDictionary
     private const int EntrySize = 16 + 8;
     private const int KeyAt = 8;
     private const int ValueAt = KeyAt + KeyAt;
+    /// <summary>
+    /// An IL2CPP array keeps its class, monitor, bounds and length before the first element.
+    /// </summary>
+    private const int ArrayDataAt = 4 * 8;
+    private const int ArrayLengthAt = 3 * 8;
 
     private readonly nint _class;
     private readonly int _entriesOffset;
@@ -48,6 +54,49 @@ internal sealed class RawDictionary
             return null;
         }
         return new RawDictionary(dictionaryClass, entries, count);
+    }
+
+    /// <summary>
+    /// Appends the key and value of every live entry of one dictionary of this class. False when
+    /// the dictionary is of another class or its entry array is not laid out as expected; then
+    /// nothing is to be trusted, though some entries may have been appended.
+    /// </summary>
+    public bool TryRead(nint dictionary, List<(long Key, nint Value)> into)
+    {
+        if (dictionary == IntPtr.Zero || IL2CPP.il2cpp_object_get_class(dictionary) != _class)
+        {
+            return false;
+        }
+        var entries = Marshal.ReadIntPtr(dictionary, _entriesOffset);
+        var count = Marshal.ReadInt32(dictionary, _countOffset);
+        if (count == 0)
+        {
+            return true;
+        }
+        if (entries == IntPtr.Zero || count < 0)
+        {
+            return false;
+        }
+        // The array's class is checked once; later arrays must be of that same class.
+        var arrayClass = IL2CPP.il2cpp_object_get_class(entries);
+        if (_entriesClass == IntPtr.Zero && IsEntryArray(arrayClass))
+        {
+            _entriesClass = arrayClass;
+        }
+        if (arrayClass != _entriesClass || count > Marshal.ReadInt64(entries, ArrayLengthAt))
+        {
+            return false;
+        }
+        for (var i = 0; i < count; i++)
+        {
+            var entry = entries + ArrayDataAt + i * EntrySize;
+            // A removed entry keeps a negative hash code.
+            if (Marshal.ReadInt32(entry) >= 0)
+            {
+                into.Add((Marshal.ReadInt64(entry, KeyAt), Marshal.ReadIntPtr(entry, ValueAt)));
+            }
+        }
+        return true;
     }
 
     // The element size and the offsets of the element's fields must match the layout this reader expects.

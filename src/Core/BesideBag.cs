@@ -28,6 +28,15 @@ public abstract record BesideBagStep
     public sealed record Idle : BesideBagStep;
 }
 
+/// <summary>What the caller carries out this frame.</summary>
+public enum BesideBagCommand
+{
+    None,
+    CloseBackpack,
+    AskForBags,
+    ReportStuck,
+}
+
 /// <summary>What to do this frame, and where it leaves the machine.</summary>
 public sealed record BesideBagTick(BesideBagStep Next, BesideBagCommand Command, long OwnerId);
 

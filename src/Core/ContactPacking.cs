@@ -14,6 +14,16 @@ using System.Linq;
 namespace StorageHub.Core;
 
 /// <summary>
+/// Which corner an item is drawn to when spots tie: the scan order that breaks the tie.
+/// </summary>
+internal enum Lean
+{
+    BottomRight,
+    TopLeftByRow,
+    TopLeftByColumn,
+}
+
+/// <summary>
 /// Places each item beside the space and items already there when the whole set fits.
 /// </summary>
 internal static class ContactPacking

@@ -15,6 +15,23 @@ using System.Text;
 
 namespace StorageHub.Core;
 
+/// <summary>The screen the player has open, named on the wire by KindName; None is no station.</summary>
+public enum StationKind
+{
+	None,
+	Inventory,
+	Cooking,
+	RatCage,
+	Brew,
+	Dye,
+	Shredder,
+	Compressor,
+	Trade,
+	Workbench,
+	Basket,
+	Storage,
+}
+
 /// <summary>
 /// A station owns whatever inventory its Il2Cpp panel works on. The home hub and an open
 /// station are the same view over different rows, so a station reads that subset, ranks
@@ -29,9 +46,10 @@ public static class StationView
 	/// <param name="isWished">whether this item sits on the open kind's keep list; the client dims and sorts on it</param>
 	/// <param name="tabs">the tab names, for the two stations whose tabs are named rather than numbered</param>
 	/// <param name="isAway">the middleman was sent to its deliveries tab; the client opens there</param>
+	/// <param name="canTake">false when the client must offer no take from this list</param>
 	public static string Build(Inventory inventory, StationKind kind,
 		Func<ItemStack, bool> isUsable, Func<int, string?> iconOf, Func<int, bool>? isWished = null,
-		IReadOnlyList<long>? tabs = null, bool isAway = false)
+		IReadOnlyList<long>? tabs = null, bool isAway = false, bool canTake = true)
 	{
 		// With no wish check given, no item is wished, so the ordering falls back to names alone.
 		var wished = isWished ?? (_ => false);
@@ -51,6 +69,9 @@ public static class StationView
 		// case.
 		if (isAway)
 			result.Append(",\"away\":true");
+		// Likewise the take key appears only when the list offers no take.
+		if (!canTake)
+			result.Append(",\"take\":false");
 		return result.Append('}').ToString();
 	}
 

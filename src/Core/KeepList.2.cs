@@ -159,6 +159,29 @@ public static class KeepListJson
     && number == wanted;
 }
 
+/// <summary>How a keep list edit ended: saved, not tried because the file was not read, or not saved.</summary>
+public enum KeepEdit
+{
+  Saved,
+  NotRead,
+  NotSaved,
+}
+
+/// <summary>
+/// Where the keep list is kept: Read never throws, TryCopyAside never overwrites, and TryWrite
+/// replaces the file whole.
+/// </summary>
+public interface IKeepListStore
+{
+  string Name { get; }
+
+  StoredText Read();
+
+  bool TryCopyAside(string suffix, out string why);
+
+  bool TryWrite(string text, out string why);
+}
+
 /// <summary>
 /// The player's keep list, in memory - read when the keeper is given its store -
 /// and what changes it. Every change is written to the store before it is taken

@@ -27,6 +27,23 @@ public sealed record Storage(
     public bool IsDroneBay => Bay != DroneBay.None;
 }
 
+/// <summary>What a storage is to the player; HubView names each on the wire.</summary>
+public enum StorageKind
+{
+    Bag,
+    Furniture,
+    Drawer,
+    Basket,
+}
+
+/// <summary>The mod's own word for a drone bay: a hub, a drone, or neither.</summary>
+public enum DroneBay
+{
+    None,
+    Hub,
+    Drone,
+}
+
 /// <param name="ItemId">Stable key of the stack in the save.</param>
 public sealed record ItemStack(long ItemId, int ConfigId, int Count, long OwnerId);
 

@@ -45,6 +45,6 @@ public static class MoveRunner
             .ToList();
         return Texts.Sentences(zh,
             movedPart,
-            Texts.Nowhere.Say(zh, report.Unplaced.Count, Texts.List(zh, names, limit: 5)));
+            Texts.Nowhere.Say(zh, report.Unplaced.Count, Texts.List(zh, names, shown: 5)));
     }
 }

@@ -6,6 +6,13 @@ using System.Collections.Generic;
 
 namespace StorageHub.Core;
 
+/// <summary>How a layout is packed: the mod's compact way, or the order the game's Sort uses.</summary>
+public enum PackStyle
+{
+    Compact,
+    GameOrder,
+}
+
 public record BagItem(PackItem Item, Cell At);
 
 public abstract record OrganizePlan

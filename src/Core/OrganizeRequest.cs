@@ -6,6 +6,13 @@ using System.Collections.Generic;
 
 namespace StorageHub.Core;
 
+/// <summary>Why a bag is to be tidied: it was opened, or its Sort button was pressed.</summary>
+public enum OrganizeReason
+{
+    Opened,
+    Sorted,
+}
+
 /// <summary>
 /// One bag's wish to be tidied, as far as it is known at that moment: whose bag it is, the grid it is shown in,
 /// and why it was asked for.

@@ -20,6 +20,17 @@ public sealed record UnitStep(ItemStack Stack, int Units, long Target)
 }
 
 /// <summary>
+/// How a single-unit move went: one unit moved, the whole stack moved instead, or nothing moved.
+/// Refused is the default, so an unset value reads as a failure.
+/// </summary>
+public enum UnitMove
+{
+    Refused,
+    One,
+    WholeStack,
+}
+
+/// <summary>
 /// What was taken, by key, and the keys no storage held.
 /// </summary>
 public sealed record UnitReport(IReadOnlyDictionary<int, int> Taken, IReadOnlyList<int> NoneStored);

@@ -67,9 +67,10 @@ public static class WarmUp
         var lines = new List<string> { hub, distinct.Count.ToString(CultureInfo.InvariantCulture), Delivered() };
         var wish = new BasketWish(true, false, false, false, new List<int> { 1 }, null);
         // Each station kind gets its print, which is null for kinds not taken by kind alone, and
-        // its built view.
+        // its built view. None has no wire name, so it has no view either.
         foreach (StationKind kind in Enum.GetValues(typeof(StationKind)))
         {
+            if (kind == StationKind.None) continue;
             ViewPrint.OfStation(inventory, kind, 1, new List<long> { Bag, Box }, wish, false, false);
             lines.Add(StationView.Build(inventory, kind, StationView.UsableByKind(configId => configId == 1), _ => null, configId => configId == 1, new List<long> { Box }, false));
         }
