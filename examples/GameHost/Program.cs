@@ -110,7 +110,8 @@ bool Do(string line)
             break;
         case "open":
             var screen = Home.OpenStorage(long.Parse(rest));
-            Console.WriteLine(screen is null ? "nothing opened" : $"bag screen: {screen.OwnerId_A} beside {screen.OwnerId_B}");
+            Console.WriteLine(screen is null ? "nothing opened"
+                : $"bag screen: {screen.OwnerId_A} beside {screen.OwnerId_B}; bag tabs {screen.ATabsJson?.Value}");
             break;
         case "close":
             Home.CloseBag();

@@ -52,7 +52,7 @@ public static class Reducer_Web_BackpackUI
     /// <summary>The web page the backpack screen lives on.</summary>
     public const string BackpackPage = "Backpack";
 
-    /// <summary>The new screen for the player's bag and, when OwnerId is not 0, a storage beside it.</summary>
+    /// <summary>The new screen for the player's bag and, when OwnerId has a bag (not 0 or -1), a storage beside it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static State_Web_BackpackUI RA_OpenUI(State_Web_BackpackUI? state, Ac_Item_GetBagList ac)
     {
@@ -62,9 +62,9 @@ public static class Reducer_Web_BackpackUI
         var basketId = NeighborRules.GetBasketFurnitureId();
         return new State_Web_BackpackUI
         {
-            IsDualBag = ac.OwnerId != 0,
+            IsDualBag = sizeB.x > 0,
             OwnerId_A = ac.LeaderId,
-            OwnerId_B = ac.OwnerId,
+            OwnerId_B = sizeB.x > 0 ? ac.OwnerId : 0,
             BagCols_A = sizeA.x,
             BagRows_A = sizeA.y,
             BagCols_B = sizeB.x,
