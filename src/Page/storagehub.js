@@ -2,7 +2,7 @@
  * Storage Hub page script, run inside the game's web page by WebPage (C#). It draws the HUD chest
  * button, the panel (Items / Rotting soon / Keep in bag), the Home storage pop-up and the station
  * Home list, and posts the player's clicks as "slmod|storagehub|<op>|..." lines through
- * window.vuplex.postMessage (the wire in page-wire.md). The C# side calls window.__storagehub.*;
+ * window.vuplex.postMessage (the wire PageCommand.Parse reads). The C# side calls window.__storagehub.*;
  * every visible text comes from window.__storagehubWords, read at draw time. Running the script
  * again replaces the previous install.
  */
