@@ -34,23 +34,11 @@ public sealed class BepInDependency : Attribute
 
     public BepInDependency(string dependencyGUID, string minimumVersion)
     {
-        DependencyGUID = dependencyGUID;
-        MinimumVersion = minimumVersion;
-        Flags = DependencyFlags.HardDependency;
     }
 
-    public BepInDependency(string dependencyGUID, DependencyFlags flags = DependencyFlags.HardDependency)
+    public BepInDependency(string dependencyGUID, DependencyFlags flags)
     {
-        DependencyGUID = dependencyGUID;
-        MinimumVersion = "";
-        Flags = flags;
     }
-
-    public string DependencyGUID { get; }
-
-    public string MinimumVersion { get; }
-
-    public DependencyFlags Flags { get; }
 }
 
 /// <summary>BepInEx's folders. A host points them at a folder of its own; the chain loader creates them.</summary>

@@ -1,4 +1,4 @@
-// Stand-in for BepInEx.Logging: each log source writes its lines to the console and to Logger.LineWritten.
+// Stand-in for BepInEx.Logging: each log source writes its lines to the console.
 using System;
 
 namespace BepInEx.Logging;
@@ -21,16 +21,10 @@ public class ManualLogSource
     {
         string line = $"[{level,-7}:{SourceName}] {data}";
         Console.Out.WriteLine(line);
-        Logger.OnLineWritten(line);
     }
 }
 
 public static class Logger
 {
-    /// <summary>Raised with every line any source writes, so a host or test can capture them.</summary>
-    public static event Action<string>? LineWritten;
-
     public static ManualLogSource CreateLogSource(string sourceName) => new(sourceName);
-
-    internal static void OnLineWritten(string line) => LineWritten?.Invoke(line);
 }

@@ -45,10 +45,6 @@ public sealed class StrangerTradeActiveManager : Il2CppObjectBase
     /// <summary>Every RecordHubUnloaded call, oldest first.</summary>
     public List<long> UnloadedHubLogs { get; } = new();
 
-    public int BusyTagSyncs { get; private set; }
-
-    public int HubUpdates { get; private set; }
-
     public bool IsDroneReturned(long droneId) => GetDroneById(droneId) is { } drone && TripOf(drone) is { Returned: true };
 
     public void RecordHubUnloaded(long hubLogId, bool unloaded)
@@ -57,9 +53,14 @@ public sealed class StrangerTradeActiveManager : Il2CppObjectBase
             UnloadedHubLogs.Add(hubLogId);
     }
 
-    public void SyncBusyTags() => BusyTagSyncs++;
+    /// <summary>Busy tags and the hub's screen are drawn by the game; nothing to do here.</summary>
+    public void SyncBusyTags()
+    {
+    }
 
-    public void PushDroneHubUpdate() => HubUpdates++;
+    public void PushDroneHubUpdate()
+    {
+    }
 
     public static Furniture? GetDroneById(long droneId) =>
         GameNow.Furniture(droneId) is { } furniture && TripOf(furniture) is not null ? furniture : null;

@@ -30,8 +30,6 @@ public static class Home
         AllowTrailingCommas = true,
     };
 
-    public static bool IsLoaded => GameNow.World is not null;
-
     public static BattleLogicWorld World => GameNow.World ?? throw new InvalidOperationException("no home is loaded");
 
     public static ItemManager Items => World._ItemManager!;
@@ -104,17 +102,7 @@ public static class Home
         ReduxUISystem.Instance = new ReduxUISystem { Layer = new WebUILayer { WebView = new BaseWebView() } };
         HotKeys = new HotKeyManager();
         ImeGuard.SetEnabled(false);
-        EventDispatcherTools.Sent.Clear();
         Reducer_Web_BackpackUI.Trigger_RA_ClearUI();
-    }
-
-    /// <summary>Drops every singleton, as before a game is loaded.</summary>
-    public static void Unload()
-    {
-        BaseSingleton<SettingManager>.ResetInstance();
-        BaseSingleton<ConfigManager>.ResetInstance();
-        BaseSingleton<BattleLogicWorld>.ResetInstance();
-        BaseSingleton<ReduxUISystem>.ResetInstance();
     }
 
     /// <summary>Opens the backpack screen with a storage beside the bag (0 = the bag alone), as the game's Ac_Item_GetBagList does.</summary>

@@ -22,7 +22,6 @@ public abstract class BaseSingleton<T> : Il2CppObjectBase where T : BaseSingleto
         set => _instance = value;
     }
 
-    public static void ResetInstance() => _instance = null;
 }
 
 public sealed class SettingManager : BaseSingleton<SettingManager>
@@ -175,11 +174,10 @@ public enum GameKey
 
 public static class EventDispatcherTools
 {
-    /// <summary>Every notification sent since the home was loaded.</summary>
-    public static List<(long ShowInstanceId, EnumNotify_Furniture Notify, GameKey Key)> Sent { get; } = new();
-
-    public static void NotifyInstance(long showInstanceId, EnumNotify_Furniture notify, GameKey key) =>
-        Sent.Add((showInstanceId, notify, key));
+    /// <summary>Shows or hides a cue over a piece of furniture; nothing is drawn here.</summary>
+    public static void NotifyInstance(long showInstanceId, EnumNotify_Furniture notify, GameKey key)
+    {
+    }
 }
 
 /// <summary>The singletons as they stand now, without creating any.</summary>

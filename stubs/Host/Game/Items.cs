@@ -57,9 +57,6 @@ public sealed class ItemManager : Il2CppObjectBase
     private readonly Dictionary<long, Vector2Int> _sizes = new();
     private long _lastId;
 
-    /// <summary>Every SyncBothBags call (partner, owner), oldest first.</summary>
-    public List<(long PartnerId, long OwnerId)> Syncs { get; } = new();
-
     /// <summary>Every bag owner, in the order the bags were made.</summary>
     public IEnumerable<long> Owners => _bags.Keys;
 
@@ -226,7 +223,10 @@ public sealed class ItemManager : Il2CppObjectBase
         return true;
     }
 
-    public void SyncBothBags(long partnerId, long ownerId) => Syncs.Add((partnerId, ownerId));
+    /// <summary>Redraws both open bag screens; nothing is drawn here.</summary>
+    public void SyncBothBags(long partnerId, long ownerId)
+    {
+    }
 
     /// <summary>The containers the drone trade window offers: the home's fridges and cabinets.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -61,9 +61,6 @@ public sealed class WebUILayer : Il2CppObjectBase
 
     public HashSet<string> ActivePages { get; } = new();
 
-    /// <summary>How many times the game's own raycast check ran.</summary>
-    public int RaycastChecks { get; private set; }
-
     public void SetKeyboardEnabled(bool enabled) => IsKeyboardEnabled = enabled;
 
     public bool IsPageActive(string page) => ActivePages.Contains(page);
@@ -71,10 +68,7 @@ public sealed class WebUILayer : Il2CppObjectBase
     /// <summary>Whether a click hit the web UI: the game's answer is whether it landed on a page element.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool ValidateRaycast(bool overElement)
-    {
-        RaycastChecks++;
-        return overElement;
-    }
+        => overElement;
 }
 
 /// <summary>The type token of the backpack web UI.</summary>

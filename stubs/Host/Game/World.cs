@@ -155,10 +155,10 @@ public sealed class TagManager : Il2CppObjectBase
 
 public sealed class PhoneSMSManager : Il2CppObjectBase
 {
-    /// <summary>The drones whose roster cue was restored.</summary>
-    public List<long> RestoredCues { get; } = new();
-
-    public void TryRestoreRosterCue(Furniture drone) => RestoredCues.Add(drone.InstanceId);
+    /// <summary>The roster cue is drawn by the game; nothing to do here.</summary>
+    public void TryRestoreRosterCue(Furniture drone)
+    {
+    }
 }
 
 public sealed class DynamicEventManager : Il2CppObjectBase

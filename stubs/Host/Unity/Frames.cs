@@ -14,7 +14,6 @@ public static class Frames
     private static readonly List<(object Component, MethodInfo? Update)> Registered = new();
     private static readonly HashSet<KeyCode> Pressed = new();
     private static readonly HashSet<KeyCode> Down = new();
-    private static double _skipped;
 
     internal static int FrameCount { get; private set; }
 
@@ -44,9 +43,6 @@ public static class Frames
         }
     }
 
-    /// <summary>Moves the clock on without waiting, e.g. past a timeout.</summary>
-    public static void Skip(double seconds) => _skipped += seconds;
-
     /// <summary>
     /// Runs one frame. As in Unity, an exception from one Update is logged to stderr and the
     /// other components still run.
@@ -54,7 +50,7 @@ public static class Frames
     public static void Step()
     {
         FrameCount++;
-        FrameTime = (float)(Clock.Elapsed.TotalSeconds + _skipped);
+        FrameTime = (float)Clock.Elapsed.TotalSeconds;
         Down.UnionWith(Pressed);
         Pressed.Clear();
         foreach (var (component, update) in Registered.ToArray())

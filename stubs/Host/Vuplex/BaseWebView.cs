@@ -13,9 +13,6 @@ namespace Vuplex.WebView.Internal
         /// <summary>Every script run in the page, oldest first.</summary>
         public List<string> Scripts { get; } = new();
 
-        /// <summary>Every posted line that reached the game (the mod's own lines are taken before).</summary>
-        public List<string> GameMessages { get; } = new();
-
         /// <summary>Raised for each script run, so a host can print it.</summary>
         public event Action<string>? ScriptRun;
 
@@ -28,7 +25,10 @@ namespace Vuplex.WebView.Internal
         /// <summary>The page posts a line, as window.vuplex.postMessage does.</summary>
         public void PostMessage(string text) => HandleMessageEmitted(text);
 
+        /// <summary>Hands a posted line to the game's own page code, which is not here.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        protected virtual void HandleMessageEmitted(string serializedMessage) => GameMessages.Add(serializedMessage);
+        protected void HandleMessageEmitted(string serializedMessage)
+        {
+        }
     }
 }
