@@ -141,7 +141,7 @@
  border:1px solid #555;border-left:4px solid #888;border-radius:6px;padding:8px 12px}
 #${ROOT_ID} .sh-toast.ok{border-left-color:#8fd88f;color:#eee}#${ROOT_ID} .sh-toast.warn{border-left-color:#f3c15a;color:#eee}
 #${ROOT_ID} .sh-toast.bad{border-left-color:#ff7b6b;color:#eee}
-#${ROOT_ID} [hidden]{display:none!important}`;
+#${ROOT_ID}[hidden],#${ROOT_ID} [hidden]{display:none!important}`;
 
     // ---- skeleton: built once, so text boxes keep their focus across redraws ----
 
@@ -480,7 +480,7 @@
     function drawLists() { drawHome(pop); drawHome(at); }
     function drawAll() { drawHud(); drawPanel(); drawLists(); }
     function drawHud() {
-        hud.hidden = !S.live;
+        root.hidden = hud.hidden = !S.live;
         hud.title = W('hudTip');
     }
 
@@ -518,6 +518,7 @@
             S.view = view || S.view;
             S.isOpen = true;
             S.status = { text: '', tone: '' };
+            api.notice();
             P.el.hidden = false;
             drawPanel();
         },
