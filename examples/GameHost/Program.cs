@@ -15,7 +15,9 @@ const string Prefix = "slmod|storagehub|";
 const string Help = """
     commands, one a line:
       page <line>            the page posts <line> (the slmod|storagehub| prefix is added when missing)
-      key <KeyCode>          the key goes down for one frame (Escape, F8, ...)
+      key <KeyCode>          the key goes down for one frame (Escape, F8, ...); says if the game's hotkeys ran in it
+      click                  the player clicks the screen beside the page's elements; says who gets the click
+      typing on|off          the player starts or stops typing in a game text field (the toolkit's typing flag)
       wait <seconds>         frames pass for that long
       menu <row id>          a Mods menu row is clicked (storagehub.home, storagehub.putaway, storagehub.floor)
       set <Section.Key> <v>  a setting changes, as from the settings screen
@@ -46,6 +48,8 @@ Home.WebView!.ScriptRun += script => Console.WriteLine(script.Contains("window._
     ? $"page <- {(script.Length > 20000 ? "the page script and " : "")}the words, {script.Length} characters"
     : "page <- " + script);
 var plugin = (BasePlugin)IL2CPPChainloader.Instance.Load<StorageHub.Plugin>();
+// The game runs its hotkey handler every frame too, after the plug-in's components.
+Frames.Register(Home.HotKeys);
 Console.WriteLine($"home {homeFile} loaded; type help for the commands");
 
 // Lines are read on their own thread; every game call stays on this one.
@@ -91,6 +95,16 @@ bool Do(string line)
             break;
         case "key":
             Frames.Press(Enum.Parse<KeyCode>(rest, ignoreCase: true));
+            var hotKeysRun = Home.HotKeys.UpdatesRun;
+            Frames.Step();
+            Console.WriteLine(Home.HotKeys.UpdatesRun > hotKeysRun ? "the game's hotkeys ran" : "the game's hotkeys were held back");
+            break;
+        case "click":
+            Console.WriteLine(Home.Ui.Layer!.ValidateRaycast(false) ? "the web UI takes the click (the panel gets it)" : "the game gets the click");
+            break;
+        case "typing":
+            ExiledToolkit.Typing.IsActive = rest == "on";
+            Console.WriteLine(ExiledToolkit.Typing.IsActive ? "typing in a game text field" : "not typing");
             break;
         case "wait":
             for (var until = DateTime.Now.AddSeconds(double.Parse(rest)); DateTime.Now < until;)
@@ -107,6 +121,8 @@ bool Do(string line)
             Console.WriteLine(setting.Length == 2 && plugin.Config.TrySet(setting[0], setting[1])
                 ? $"{setting[0]} = {setting[1]}"
                 : $"no setting {setting[0]} takes that value");
+            if (setting[0] == "Interface.UiScale")
+                Console.WriteLine($"the toolkit holds UI size {ExiledToolkit.ModUiSize.Get("StorageHub")} for the mod");
             break;
         case "open":
             var screen = Home.OpenStorage(long.Parse(rest));
