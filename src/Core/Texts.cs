@@ -31,7 +31,8 @@ public static class Texts
         {
             Failed, KeepNotRead, KeepNotSaved, NothingPutAway, NotAvailable, NoItemData,
             NoWorld, NoBag, OffKeepList, KeepingNone, Keeping, NothingOnFloor, NothingToMove,
-            NoBasket, BasketEmpty, Moved.One, Moved.Many, Nowhere, KeptInBag, ListMore,
+            NoBasket, BasketEmpty, Moved.One, Moved.Many, Nowhere, Took, NoneStored, KeepFilled,
+            KeptInBag, ListMore,
             Units, UnitsTo, UnitsIn, DeliveryNothing, DeliveryNoTaker, DeliveryMoved,
             DeliveryUnread, StayedIn, Stayed, Floor, Bag, WorkbenchDrawer, DroneHub, Drone,
             UnnamedItem, UnnamedStorage, Spoiled, UnderAnHour, HoursLeft, DaysLeft,
