@@ -31,8 +31,8 @@ public static class BasketApi
 /// only soft, so this plugin loads with or without it.
 /// </summary>
 [BepInPlugin(Guid, "Storage Hub", Version)]
-[BepInDependency("com.dev.survivallog.exiledtoolkit", ">=0.15.0")]
-[BepInDependency("com.dev.survivallog.stacking", BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(OptionalLive.ToolkitGuid, OptionalLive.ToolkitVersion)]
+[BepInDependency(StackingGuid, BepInDependency.DependencyFlags.SoftDependency)]
 public sealed class Plugin : BasePlugin
 {
     private const string Guid = "com.dev.survivallog.storagehub";

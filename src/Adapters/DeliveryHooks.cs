@@ -56,7 +56,7 @@ internal static class DeliveryHooks
         try
         {
             harmony.Patch(
-                AccessTools.Method(typeof(StrangerTradeActiveManager), "SettleDroneReturn"),
+                AccessTools.Method(typeof(StrangerTradeActiveManager), nameof(StrangerTradeActiveManager.SettleDroneReturn)),
                 prefix: new HarmonyMethod(typeof(DeliveryHooks), nameof(BeforeSettle)));
             _log("drone deliveries are put away");
         }

@@ -440,9 +440,9 @@ internal sealed class GameStorages
                         // the same id as the stack.
                         _clocks[pickupId] = new ShelfClock(item.StartTime, item.TimeLeft, item.PresetShelfScale);
                         _daysLeft[pickupId] = FallbackDaysLeft(configs, item.ItemConfigId, item.StartTime, item.TimeLeft, item.PresetShelfScale, nowHours);
-                        // long.MinValue marks the stack as floor loot rather than as held by a
+                        // FloorOwnerId marks the stack as floor loot rather than as held by a
                         // storage.
-                        stacks.Add(new ItemStack(pickupId, item.ItemConfigId, item.ItemCount, long.MinValue));
+                        stacks.Add(new ItemStack(pickupId, item.ItemConfigId, item.ItemCount, Inventory.FloorOwnerId));
                     }
                 }
             }
@@ -948,7 +948,7 @@ internal sealed class GameStorages
         var times = world?._GameTimeManager;
         return times is null
             ? GameCore.HotUpdate.Battle.Logic.Furniture.GetCompressorNowHours()
-            : times.GetTotalSeconds() / 3600f;
+            : times.GetTotalSeconds() / SecondsPerHour;
     }
 
     private const float SecondsPerHour = 3600f;
@@ -1011,7 +1011,7 @@ internal sealed class GameStorages
         var row = config is null ? null : ItemRow(config, configId);
         if (row is not null)
             return Freshness.DaysLeft(row.Life, startTime, timeLeft, presetShelfScale, nowHours);
-        return -1f;
+        return NeverSpoilsByGame;
     }
 
     /// <summary>

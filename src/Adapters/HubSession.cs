@@ -996,7 +996,7 @@ internal sealed class HubSession
                     _page.Status(_status.Result(NotAvailable(Texts.NoWorld.Pick(IsChinese))));
                 break;
             case BesideBagCommand.ReportStuck:
-                _log("the bag screen did not close within " + 60
+                _log("the bag screen did not close within " + BesideBag.CloseFrameLimit
                     + " frames, so the storage was not shown");
                 break;
             case BesideBagCommand.None:

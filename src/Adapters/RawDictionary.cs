@@ -18,9 +18,9 @@ internal sealed class RawDictionary
     /// Example: each element is 24 bytes, with key 8 bytes after hashCode and value 16 bytes after
     /// it.
     /// </summary>
-    private const int EntrySize = 16 + 8;
+    private const int EntrySize = 24;
     private const int KeyAt = 8;
-    private const int ValueAt = KeyAt + KeyAt;
+    private const int ValueAt = 16;
     /// <summary>
     /// An IL2CPP array keeps its class, monitor, bounds and length before the first element.
     /// </summary>

@@ -132,5 +132,5 @@ public static class BagKeep
     static float DaysLeftOf(ItemStack stack, IReadOnlyDictionary<long, float> daysLeft) =>
         daysLeft.TryGetValue(stack.ItemId, out var days) && days >= 0
             ? days
-            : 9999f;
+            : Freshness.NeverSpoils;
 }

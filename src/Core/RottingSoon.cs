@@ -71,8 +71,8 @@ public static class RottingSoon
     /// </summary>
     public static int HourKey(float daysLeft) => Spoils(daysLeft) ? HoursLeft(daysLeft) : int.MinValue;
 
-    /// <remarks>9999 is the no-spoil marker, not a number of days.</remarks>
-    private static bool Spoils(float daysLeft) => daysLeft is >= 0 and < 9999 && !float.IsNaN(daysLeft);
+    /// <remarks>NeverSpoils is the no-spoil marker, not a number of days.</remarks>
+    private static bool Spoils(float daysLeft) => daysLeft is >= 0 and < Freshness.NeverSpoils && !float.IsNaN(daysLeft);
 
     /// <summary>
     /// Floors to whole hours, so 1.5 days gives 36 and 0.01 days gives 0. Zero gives -1, and since

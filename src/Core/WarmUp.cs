@@ -36,7 +36,7 @@ public static class WarmUp
     public static string Run()
     {
         var commands = new List<PageCommand>();
-        foreach (var message in Messages) commands.Add(PageCommand.Parse("slmod|storagehub|" + message));
+        foreach (var message in Messages) commands.Add(PageCommand.Parse(PageCommand.Prefix + message));
         // Throwing here means a listed message no longer parses into a known command.
         if (commands.Any(command => command is PageCommand.Unknown)) throw new InvalidOperationException("a warm-up message did not parse");
         var distinct = CommandBatch.WithoutRepeatedMoves(commands);
@@ -46,8 +46,8 @@ public static class WarmUp
             new[] { new ItemStack(1, 1, 3, Bag), new ItemStack(2, 1, 2, Box), new ItemStack(3, 2, 1, Box) },
             new Dictionary<int, string> { [1] = "Apple", [2] = "Rope" },
             false);
-        // long.MinValue matches no storage owner, so this stack lies outside every store.
-        var floor = new[] { new ItemStack(4, 1, 1, long.MinValue) };
+        // FloorOwnerId matches no storage owner, so this stack lies outside every store.
+        var floor = new[] { new ItemStack(4, 1, 1, Inventory.FloorOwnerId) };
         // The positive, negative and small days-left values send different inputs through the hour
         // rounding.
         var daysLeft = new Dictionary<long, float> { [1] = 2.5f, [2] = -1f, [4] = 0.2f };
