@@ -555,17 +555,17 @@ internal sealed class BagOrganizer
     private static string WhatBecameOf(BagItem placed, IReadOnlyDictionary<long, Cell> writes)
     {
         long id = placed.Item.Id;
-        string format = $"item {id} was saved off the grid at {placed.At.X},{placed.At.Y}";
+        string opening = $"item {id} was saved off the grid at {placed.At.X},{placed.At.Y}";
         // The log wording tells three cases apart: no write at all, a write back to the original
         // cell, and a write to a different cell.
         if (!writes.TryGetValue(id, out Cell at))
         {
-            return format + ", so it was left where it is rather than written back there";
+            return opening + ", so it was left where it is rather than written back there";
         }
 
         return at == placed.At
-            ? format + " and no cell was free, so it was handed back to the game, which repairs such a cell by its own rules"
-            : format + $", so it was moved to {at.X},{at.Y} out of another item's way"
+            ? opening + " and no cell was free, so it was handed back to the game, which repairs such a cell by its own rules"
+            : opening + $", so it was moved to {at.X},{at.Y} out of another item's way"
               + " rather than written back there";
     }
 

@@ -467,16 +467,16 @@ internal sealed class GameStorages
         // id to see what is left.
         var accepted = drops.TryPickupItem(floorStack.ItemId, targetOwnerId, out var taken, false);
         var remaining = drops.FindDropItem(floorStack.ItemId);
-        var viewCount = remaining is not null && remaining.HasItem ? remaining.Item.ItemCount : 0;
+        var leftOnFloor = remaining is not null && remaining.HasItem ? remaining.Item.ItemCount : 0;
         // Example: a floor stack of 5 with 2 left afterwards gives pickedUp 3. If taken is also 3,
         // nothing is logged. A drop that is gone entirely counts as 0 left, so pickedUp is the
         // whole 5.
-        var pickedUp = floorStack.Count - viewCount;
+        var pickedUp = floorStack.Count - leftOnFloor;
         if (pickedUp != taken || (!accepted && pickedUp != 0))
             _log($"PICKUP MISMATCH item {floorStack.ItemId}: taken {pickedUp}, picked {taken}, accepted {accepted}");
         // The result depends only on what is left on the floor, not on whether the game accepted
         // the pickup.
-        return viewCount == 0;
+        return leftOnFloor == 0;
     }
 
     /// <summary>What an item is called in the current language.</summary>
@@ -1050,12 +1050,12 @@ internal sealed class GameStorages
         FurnitureNames.Use(config.Pointer.ToInt64(), isChinese);
         if (!FurnitureNames.TryGet(configId, out var name))
         {
-            var row = config._Config_Furniture_Dict is { } dict && dict.TryGetValue(configId, out var found)
+            var rawName = config._Config_Furniture_Dict is { } dict && dict.TryGetValue(configId, out var found)
                 ? found?.Name
                 : null;
             // Null is stored when there is no name. The numbered fallback stays outside the cache
             // because it depends on each furniture's own instance id.
-            name = FurnitureNames.Set(configId, Translate(config, row) ?? NonEmpty(row));
+            name = FurnitureNames.Set(configId, Translate(config, rawName) ?? NonEmpty(rawName));
         }
         return name ?? Texts.UnnamedStorage.Say(isChinese, furniture.InstanceId);
     }

@@ -46,14 +46,14 @@ internal sealed class RawDictionary
         {
             return null;
         }
-        var entries = FieldOffset(dictionaryClass, "_entries");
-        var count = FieldOffset(dictionaryClass, "_count");
+        var entriesOffset = FieldOffset(dictionaryClass, "_entries");
+        var countOffset = FieldOffset(dictionaryClass, "_count");
         // A missing field gives -1, and an offset of 0 is refused as well.
-        if (entries <= 0 || count <= 0)
+        if (entriesOffset <= 0 || countOffset <= 0)
         {
             return null;
         }
-        return new RawDictionary(dictionaryClass, entries, count);
+        return new RawDictionary(dictionaryClass, entriesOffset, countOffset);
     }
 
     /// <summary>

@@ -235,9 +235,9 @@ internal static class StationHooks
         if (!_isOn) return;
         try
         {
-            var data = GameSingleton.Existing<BattleLogicWorld>()?._AgentManager;
+            var agents = GameSingleton.Existing<BattleLogicWorld>()?._AgentManager;
 
-            if (state?.ATabOwnerIds is null || state.ATabsJson is null || itemState is null || data is null) return;
+            if (state?.ATabOwnerIds is null || state.ATabsJson is null || itemState is null || agents is null) return;
             // OwnerId_B is included so the storage open on the other side is never offered again
             // as a tab.
             var ownerIds = new System.Collections.Generic.List<long> { state.OwnerId_B };
@@ -245,7 +245,7 @@ internal static class StationHooks
             {
                 ownerIds.Add(state.ATabOwnerIds[i]);
             }
-            var homes = GameStorages.HomeFurnitures(data);
+            var homes = GameStorages.HomeFurnitures(agents);
 
             // Each place records whether the furniture is away on a stranger trade trip;
             // LootTabs.ToAdd chooses from these, the dual-bag flag and the exploring flag.
@@ -361,12 +361,12 @@ internal static class StationHooks
     {
         var result = new System.Collections.Generic.List<HomeStorage>();
         var cache = state?.OwnerCache;
-        var data = GameSingleton.Existing<BattleLogicWorld>()?._AgentManager;
+        var agents = GameSingleton.Existing<BattleLogicWorld>()?._AgentManager;
         var config = GameSingleton.Existing<ConfigManager>();
 
         // If any of these is missing the list is empty, so the station keeps only its own tabs.
-        if (state is null || cache is null || data is null || config is null) return result;
-        var homes = GameStorages.HomeFurnitures(data);
+        if (state is null || cache is null || agents is null || config is null) return result;
+        var homes = GameStorages.HomeFurnitures(agents);
 
         foreach (var furniture in homes)
         {

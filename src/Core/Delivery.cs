@@ -190,9 +190,9 @@ public static class Delivery
 
         // Places are compared by storage name, so two storages with the same name count as one
         // place here and are named once.
-        var place = stayed.Select(total => total.Place).Distinct().ToList();
-        var remark = place.Count == 1
-            ? Texts.StayedIn.Say(isChinese, place[0], Listing(stayed, Texts.Units, isChinese))
+        var places = stayed.Select(total => total.Place).Distinct().ToList();
+        var remark = places.Count == 1
+            ? Texts.StayedIn.Say(isChinese, places[0], Listing(stayed, Texts.Units, isChinese))
             : Texts.Stayed.Say(isChinese, Listing(stayed, Texts.UnitsIn, isChinese));
         return Texts.Sentences(isChinese, sentence, remark);
     }

@@ -54,26 +54,26 @@ public static class KeepListJson
 
   public static string Write(KeepList list)
   {
-    using MemoryStream out_ = new();
+    using MemoryStream stream = new();
     // The writer is disposed before ToArray is called, and disposing it flushes its buffered
     // output into the stream; reading the stream inside this block could give incomplete JSON.
-    using (Utf8JsonWriter to = new(out_, new JsonWriterOptions { Indented = true }))
+    using (Utf8JsonWriter writer = new(stream, new JsonWriterOptions { Indented = true }))
     {
-      to.WriteStartObject();
-      to.WriteNumber("version", Version);
-      to.WriteStartArray("keep");
+      writer.WriteStartObject();
+      writer.WriteNumber("version", Version);
+      writer.WriteStartArray("keep");
       // In configId order, so rewriting an unchanged list changes nothing on disk.
       foreach (var (configId, amount) in list.Amounts.OrderBy(entry => entry.Key))
       {
-        to.WriteStartObject();
-        to.WriteNumber("item", configId);
-        to.WriteNumber("amount", amount);
-        to.WriteEndObject();
+        writer.WriteStartObject();
+        writer.WriteNumber("item", configId);
+        writer.WriteNumber("amount", amount);
+        writer.WriteEndObject();
       }
-      to.WriteEndArray();
-      to.WriteEndObject();
+      writer.WriteEndArray();
+      writer.WriteEndObject();
     }
-    return Encoding.UTF8.GetString(out_.ToArray());
+    return Encoding.UTF8.GetString(stream.ToArray());
   }
 
   /// <summary>

@@ -75,8 +75,8 @@ internal static class LayoutScoring
         for (var y = 0; y < grid.Rows; y++)
             for (var x = 0; x < grid.Cols; x++)
             {
-                var toLeft = taken.IsTaken(x, y) ? 1 : 0;
-                sums[x + 1, y + 1] = toLeft + sums[x, y + 1] + sums[x + 1, y] - sums[x, y];
+                var takenHere = taken.IsTaken(x, y) ? 1 : 0;
+                sums[x + 1, y + 1] = takenHere + sums[x, y + 1] + sums[x + 1, y] - sums[x, y];
             }
 
         return sums;

@@ -135,11 +135,11 @@ public static class UnitTake
     /// The stacks of the item that sit outside drones and baskets.
     private static IEnumerable<ItemStack> FillSources(Inventory inventory, int configId)
     {
-        var kept = inventory.Storages
+        var dronesAndBaskets = inventory.Storages
             .Where(storage => storage.Bay == DroneBay.Drone || storage.Kind == StorageKind.Basket)
             .Select(storage => storage.OwnerId)
             .ToHashSet();
-        return inventory.Stacks.Where(stack => stack.ConfigId == configId && !kept.Contains(stack.OwnerId));
+        return inventory.Stacks.Where(stack => stack.ConfigId == configId && !dronesAndBaskets.Contains(stack.OwnerId));
     }
 
     /// The stacks with units in them that sit in a store other than a bag.

@@ -110,8 +110,8 @@ public static class ViewPrint
             print = Add(print, (ulong)(uint)stack.ConfigId << 32 | (uint)stack.Count);
             print = Add(print, (ulong)stack.OwnerId);
             // The days left, in the view's own hour rounding.
-            var days = daysLeft.TryGetValue(stack.ItemId, out var value) ? RottingSoon.HourKey(value) : RottingSoon.HourKey(float.NaN);
-            print = Add(print, (uint)days);
+            var hourKey = daysLeft.TryGetValue(stack.ItemId, out var value) ? RottingSoon.HourKey(value) : RottingSoon.HourKey(float.NaN);
+            print = Add(print, (uint)hourKey);
         }
         return Add(print, (ulong)stacks.Count);
     }

@@ -77,24 +77,24 @@ public static class WarmUp
         return string.Join("\n", lines);
     }
 
-    /// A delivery from landing to placement: the absorbed reprint, the
+    /// A delivery from landing to placement: the absorbed group, the
     /// delivered stacks, the landing check, the plan and its description.
     private static string Delivered()
     {
         var hubFront = new[] { new ItemStack(5, 2, 1, Hub) };
-        var print = new LandingGroup(new[] { new Landing(Drone, Hub, 1, hubFront) });
+        var group = new LandingGroup(new[] { new Landing(Drone, Hub, 1, hubFront) });
         // A second landing on the same hub with the same front stacks is absorbed into the first
-        // group. Only the first element of the returned pair is used.
-        var reprint = Delivery.Absorb(print, new[] { new Landing(Drone + 1, Hub, 1, hubFront) }).Item1;
+        // group. Only the group of the returned pair is used.
+        var absorbed = Delivery.Absorb(group, new[] { new Landing(Drone + 1, Hub, 1, hubFront) }).Group;
         var boxed = new ItemStack(6, 1, 2, Hub);
         var pitched = new ItemStack(7, 2, 1, Drone);
         var after = new[] { new ItemStack(5, 2, 1, Hub), boxed, pitched };
-        var placed = Delivery.Delivered(reprint.Before, after);
+        var delivered = Delivery.Delivered(absorbed.Before, after);
         // The first check, against no earlier stacks, is run only for its path. The second
-        // compares the placed stacks with themselves and must report Landed, or the warm-up
+        // compares the delivered stacks with themselves and must report Landed, or the warm-up
         // throws.
-        Delivery.Check(Array.Empty<ItemStack>(), placed, 0.5f, 5);
-        if (Delivery.Check(placed, placed, 1, 5) is not DeliveryCheck.Landed) throw new InvalidOperationException("the warm-up delivery did not land");
+        Delivery.Check(Array.Empty<ItemStack>(), delivered, 0.5f, 5);
+        if (Delivery.Check(delivered, delivered, 1, 5) is not DeliveryCheck.Landed) throw new InvalidOperationException("the warm-up delivery did not land");
 
         var warmInventory = new Inventory(
             new[] { new Storage(Bag, "Bag", StorageKind.Bag, DroneBay.None, false, false), new Storage(Box, "Box", StorageKind.Furniture, DroneBay.None, false, false), new Storage(Hub, "Drone Hub", StorageKind.Furniture, DroneBay.Hub, false, false), new Storage(Drone, "Drone", StorageKind.Furniture, DroneBay.Drone, false, false) },
@@ -105,9 +105,9 @@ public static class WarmUp
         var facts = new PutFacts(
             (stack, storage) => storage.OwnerId == Box && stack.ConfigId == 1 ? new PutRank(1, 1) : null,
             (_, _) => null);
-        var placements = Delivery.Place(Delivery.Plan(warmInventory, placed, reprint.Owners, facts, true), (_, target) => target == Box);
-        Delivery.RetrievesToFinish(reprint, after, _ => true);
-        Delivery.RetrievesDone(reprint, _ => true);
+        var placements = Delivery.Place(Delivery.Plan(warmInventory, delivered, absorbed.Owners, facts, true), (_, target) => target == Box);
+        Delivery.RetrievesToFinish(absorbed, after, _ => true);
+        Delivery.RetrievesDone(absorbed, _ => true);
         return Delivery.Describe(placements, warmInventory);
     }
 }
