@@ -152,13 +152,13 @@ public sealed class Plugin : BasePlugin
 
         // On its own so a change from the settings screen reinstalls the
         // station and storage tab hooks.
-        OptionalLive.Watch(stationTabs, (Action<bool>)(isOn =>
+        OptionalLive.Watch(stationTabs, isOn =>
         {
             log.Write($"storage tabs {isOn}");
             // Passing false lets `StationHooks` take its hooks out again on the shared `Harmony`
             // instance, so the setting can be switched both ways at runtime.
             StationHooks.Use(harmony, isOn, message => log.Write(message));
-        }));
+        });
 
         // Both statics must be set before `AddComponent`, because Unity runs the component's
         // `Awake` inside that call.

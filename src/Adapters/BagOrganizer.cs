@@ -31,8 +31,8 @@ internal sealed class BagOrganizer
     /// Hands out the next due request or null; Update calls it once per frame, so at most one bag
     /// is handled each frame.
     /// </summary>
-    private readonly System.Func<OrganizeRequest?> _takeDue;
-    private readonly System.Action<string> _log;
+    private readonly Func<OrganizeRequest?> _takeDue;
+    private readonly Action<string> _log;
     /// <summary>
     /// Off until Use turns it on; Organize reads it to decide whether MergeStacks runs at all.
     /// </summary>
@@ -49,7 +49,7 @@ internal sealed class BagOrganizer
     private PackOptions _options = new(2, true);
 
     /// <summary>The queue the bag screen fills, and the writer it logs through.</summary>
-    public BagOrganizer(System.Func<OrganizeRequest?> takeDue, System.Action<string> log)
+    public BagOrganizer(Func<OrganizeRequest?> takeDue, Action<string> log)
     {
         _takeDue = takeDue;
         _log = log;
@@ -208,7 +208,7 @@ internal sealed class BagOrganizer
             // is redrawn.
             return report.WroteAnything;
         }
-        catch (System.Exception exception)
+        catch (Exception exception)
         {
             ReportOnce(request.OwnerId, "merging stacks failed: " + exception.Message);
             // True forces a redraw, because the exception may have come after a write.

@@ -28,7 +28,7 @@ internal static class DeliveryHooks
     private static readonly Queue<Landing> Landings = new();
 
     /// <summary>Where a refusal is written, replaced once the log file is open.</summary>
-    private static System.Action<string> _log = _ => { };
+    private static Action<string> _log = _ => { };
     /// <summary>
     /// Set on the first failure in the hook and never cleared, so at most one failure is logged for
     /// the life of the process.
@@ -38,7 +38,7 @@ internal static class DeliveryHooks
     private static bool _isHooked;
 
     /// <summary>Hooks the drone's landing. The hook says what it did, so a missing one is visible.</summary>
-    public static void Use(Harmony harmony, bool isOn, System.Action<string> log)
+    public static void Use(Harmony harmony, bool isOn, Action<string> log)
     {
         _log = log;
         _isOn = isOn;
@@ -97,7 +97,7 @@ internal static class DeliveryHooks
             }
 
             // Only a trip whose cargo is to be handed over is taken.
-            if (!StorageHub.Core.Delivery.HandsOverCargo(
+            if (!Delivery.HandsOverCargo(
                     new TripAtSettle(
                         __instance.IsLocked,
                         trip.IsBusy(),
@@ -138,7 +138,7 @@ internal static class DeliveryHooks
                 Landings.Enqueue(landing);
             }
         }
-        catch (System.Exception exception)
+        catch (Exception exception)
         {
             if (_hasReportedHookFailure)
             {

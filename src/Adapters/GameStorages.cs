@@ -914,8 +914,7 @@ internal sealed class GameStorages
         // An owner missing from the cache, or filed with a null bag, adds nothing.
         if (!cache.TryGetValue(storage.OwnerId, out var bag) || bag is null) return;
 
-        var values = bag.Values;
-        var enumerator = values.GetEnumerator();
+        var enumerator = bag.Values.GetEnumerator();
         while (enumerator.MoveNext())
         {
             var item = enumerator.Current;

@@ -261,8 +261,7 @@ internal static class StationHooks
                 state.ATabOwnerIds.Add(ownerId);
             }
 
-            var br = BagTabNames.Rename(Reducer_Web_BackpackUI.BuildATabsJson(state, itemState), StorageTabNames(state, homes));
-            state.ATabsJson.Value = br;
+            state.ATabsJson.Value = BagTabNames.Rename(Reducer_Web_BackpackUI.BuildATabsJson(state, itemState), StorageTabNames(state, homes));
         }
         catch (Exception ex)
         {

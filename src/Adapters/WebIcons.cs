@@ -29,7 +29,7 @@ internal static class WebIcons
             // Enumeration is lazy, so errors met while walking folders come up inside ToList and
             // are still caught. Paths are kept relative to the WebUI folder.
             var files = Directory.EnumerateFiles(resources, "*.png", SearchOption.AllDirectories);
-            var all = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(files, file => Path.GetRelativePath(webUi, file)));
+            var all = files.Select(file => Path.GetRelativePath(webUi, file)).ToList();
             return (IconIndex.Build(all), $"{all.Count} web icons found under {resources}");
         }
         catch (Exception ex)

@@ -147,8 +147,7 @@ internal sealed class ContactGrid
 
     public bool TryPlace(PackItem item, Lean lean)
     {
-        var spot = BestSpot(item, lean);
-        if (spot is not { } cell) return false;
+        if (BestSpot(item, lean) is not { } cell) return false;
         // Owners are stored per cell so ContactAt can spot same-kind neighbours for later items.
         for (var x = cell.X; x < cell.X + item.W; x++)
             for (var y = cell.Y; y < cell.Y + item.H; y++)

@@ -214,10 +214,10 @@ public static class Delivery
     private static List<(string Name, int Count, string Place)> Totals(
         IEnumerable<Placement> placements, Func<Placement, long> placeOf, Inventory inventory) =>
         placements
-            .GroupBy(placement => (placement.Stack.ConfigId, placeOf(placement)))
+            .GroupBy(placement => (placement.Stack.ConfigId, OwnerId: placeOf(placement)))
             .Select(group => (inventory.ItemName(group.Key.ConfigId),
                 group.Sum(placement => placement.Stack.Count),
-                inventory.StorageName(group.Key.Item2)))
+                inventory.StorageName(group.Key.OwnerId)))
             .ToList();
 
     /// <summary>

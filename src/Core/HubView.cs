@@ -35,7 +35,7 @@ public static class HubView
         Inventory inventory,
         Func<int, string?> iconOf,
         IReadOnlyList<RotRow>? rot = null,
-        Core.KeepView? keep = null,
+        KeepView? keep = null,
         bool canSplit = true)
     {
         var json = new StringBuilder(4096);
@@ -51,7 +51,7 @@ public static class HubView
             .Select(row => ItemJson(row, iconOf(row.ConfigId)));
         var rotJson = (rot ?? Array.Empty<RotRow>())
             .Select(row => RotJson(row, iconOf(row.ConfigId)));
-        var keepView = keep ?? new Core.KeepView(true, Array.Empty<KeepRow>());
+        var keepView = keep ?? new KeepView(true, Array.Empty<KeepRow>());
         var keepJson = keepView.Rows.Select(row => KeepJson(row, iconOf(row.ConfigId)));
         // The Select calls above are lazy, so iconOf and the row formatters actually run here,
         // inside AppendJoin, one section after another.

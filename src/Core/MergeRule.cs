@@ -30,11 +30,10 @@ public static class MergeRule
         HaveSameUses(incoming, stack)
         && incoming.Spoils == stack.Spoils
         && (!incoming.Spoils
-            ? true
-            : (incoming.TimeScale <= 0f || stack.TimeScale <= 0f
+            || (incoming.TimeScale <= 0f || stack.TimeScale <= 0f
                 ? incoming.TimeScale == stack.TimeScale
-                  && System.Math.Abs(incoming.ExpiresAt - stack.ExpiresAt) <= ToleranceHours
-                : System.Math.Abs(ShelfHoursLeft(incoming, nowHours) - ShelfHoursLeft(stack, nowHours)) <= ToleranceHours));
+                  && Math.Abs(incoming.ExpiresAt - stack.ExpiresAt) <= ToleranceHours
+                : Math.Abs(ShelfHoursLeft(incoming, nowHours) - ShelfHoursLeft(stack, nowHours)) <= ToleranceHours));
 
     /// <summary>
     /// Decides whether two stacks may be folded into one.

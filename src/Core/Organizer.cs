@@ -127,7 +127,7 @@ public static class Organizer
             // being claimed for it.
             var resettled = now.TryGetValue(item.Item.Id, out var current)
                 ? Resettle(space.Grid, taken, item, current)
-                : (Cell?)item.At;
+                : item.At;
             // A null from Resettle means the item is left out of the result, so it stays where it
             // stands.
             if (resettled is { } landed)

@@ -27,8 +27,8 @@ public static class Packing
     public static PackResult Pack(BagSpace space, IReadOnlyList<PackItem> items, PackOptions options) =>
         items.Any(item => item.W <= 0 || item.H <= 0)
             ? new PackResult.DoesNotFit()
-            : Candidates(space, items, options) is var layouts && Best(space, items, options, layouts) is { } best && best is not null
-                ? new PackResult.Fits(best!)
+            : Best(space, items, options, Candidates(space, items, options)) is { } best
+                ? new PackResult.Fits(best)
                 : new PackResult.DoesNotFit();
 
     public static LayoutScore Score(BagSpace space, IReadOnlyList<PackItem> items, IReadOnlyDictionary<long, Cell> positions, PackOptions options) =>

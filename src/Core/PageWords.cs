@@ -39,7 +39,7 @@ public static class PageWords
     /// </summary>
     private static string Statement(bool isChinese) =>
         "window.__storagehubWords={" + string.Join(",", Texts.Page.Select(word =>
-            HubView.Str(word.Item1) + ":" + HubView.Str(word.Item2.Pick(isChinese)))) + "};";
+            HubView.Str(word.Key) + ":" + HubView.Str(word.Phrase.Pick(isChinese)))) + "};";
 
     private static readonly string English = Statement(false);
 

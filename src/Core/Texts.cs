@@ -191,7 +191,7 @@ public static class Texts
         }
         // An unknown id ends here as an ArgumentException that names it. A null id ends here too,
         // because no entry's id is null.
-        throw new System.ArgumentException("no page word " + key, nameof(key));
+        throw new ArgumentException("no page word " + key, nameof(key));
     }
 
     /// <summary>
