@@ -6,7 +6,6 @@
  * panel is open. Closing anything sets _blockedThroughFrame to the next frame, so the key that
  * closed it is not also handled by the game.
  */
-using BepInEx.Unity.IL2CPP.Utils;
 using GameCore.HotUpdate.Battle.Show;
 using GameCore.HotUpdate.ReduxUI;
 using HarmonyLib;

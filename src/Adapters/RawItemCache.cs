@@ -6,8 +6,6 @@
  */
 using System.Reflection;
 using System.Runtime.InteropServices;
-using BackpackSystem.Model;
-using GameCore.HotUpdate.BackpackSystem.SM;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;

@@ -18,14 +18,6 @@ namespace BepInEx.Bootstrap
     }
 }
 
-namespace BepInEx.Unity.IL2CPP.Utils
-{
-    /// <summary>Only here so the namespace exists: the mod imports it and uses nothing from it.</summary>
-    public static class NamespaceMarker
-    {
-    }
-}
-
 namespace BepInEx.Unity.IL2CPP
 {
     /// <summary>A plug-in. Its settings and log source are made when it is created, named after its BepInPlugin.</summary>
