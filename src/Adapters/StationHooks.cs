@@ -59,7 +59,7 @@ internal static class StationHooks
     /// Each target is patched on its own, so one failing patch leaves the other stations working.
     /// Prefix and postfix name methods of this class; a null name adds no patch of that kind.
     /// </summary>
-    private static void Patch(Harmony harmony, Type type, string method, string? prefix, string? postfix, string station) // station только для лога
+    private static void Patch(Harmony harmony, Type type, string method, string? prefix, string? postfix, string station) // station is only for the log
     {
         try
         {

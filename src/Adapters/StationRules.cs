@@ -13,7 +13,7 @@ using StorageHub.Core;
 namespace StorageHub.Adapters;
 
 /// <summary>
-/// Решает по правилам игры, какие вещи принимает каждая станция.
+/// Decides, by the game's own rules, which items each station takes.
 /// </summary>
 internal static class StationRules
 {
@@ -53,7 +53,7 @@ internal static class StationRules
         }
     }
 
-    /// <summary>Берёт ли станция вещь этого вида, когда самой вещи нет.</summary>
+    /// <summary>Whether the station takes an item of this kind when there is no item itself.</summary>
     public static bool TakesKindOf(StationKind kind, int configId, ConfigManager config)
     {
         // Kinds judged from the item itself, such as RatCage, have no arm in TakesKind. They reach
@@ -108,7 +108,7 @@ internal static class StationRules
     private static HashSet<int>? _recipeMaterials;
     private static ConfigManager? _recipeMaterialsSource;
 
-    /// <summary>Все материалы используемых производственных рецептов; собирается один раз для каждого конфига.</summary>
+    /// <summary>Every material of the production recipes in use; gathered once per config.</summary>
     private static HashSet<int> RecipeMaterials(ConfigManager config)
     {
         lock (Gate)

@@ -12,7 +12,7 @@ using UnityEngine;
 namespace StorageHub.Adapters;
 
 /// <summary>
-/// MonoBehaviour на сцене: каждый кадр обновляет сессию склада.
+/// A MonoBehaviour in the scene that updates the hub session every frame.
 /// </summary>
 public sealed class StoragePanel : MonoBehaviour
 {
@@ -36,7 +36,7 @@ public sealed class StoragePanel : MonoBehaviour
     }
     private static readonly HashSet<string> ReportedFailures = new();
 
-    /// <summary>Сообщает о каждом новом сбое один раз, но не больше <see cref="MaxReportedFailures"/> разных сбоев.</summary>
+    /// <summary>Reports each new failure once, but no more than <see cref="MaxReportedFailures"/> different failures.</summary>
     private static void ReportFailure(Exception ex)
     {
         // The key is exception type plus message, so a failure that repeats every frame is logged

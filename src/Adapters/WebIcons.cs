@@ -10,7 +10,7 @@ using UnityEngine;
 namespace StorageHub.Adapters;
 
 /// <summary>
-/// Ищет значки вещей веб-интерфейса в фоновой задаче.
+/// Looks for the web interface's item icons in a background task.
 /// </summary>
 internal static class WebIcons
 {

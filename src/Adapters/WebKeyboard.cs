@@ -8,7 +8,7 @@ using GameCore.Scripts;
 namespace StorageHub.Adapters;
 
 /// <summary>
-/// Включает клавиатуру веб-интерфейса на время ввода и затем возвращает ей прежнее состояние.
+/// Turns the web interface's keyboard on while the player types, then gives it back its earlier state.
 /// </summary>
 internal sealed class WebKeyboard
 {

@@ -5,7 +5,7 @@
 namespace StorageHub.Core;
 
 /// <summary>
-/// A Sequence a Section wants sent once rather than every tick: the same words are not handed out
+/// Words the page wants sent once rather than every tick: the same words are not handed out
 /// again until they change or are forgotten.
 /// </summary>
 public sealed class WordsOnce
