@@ -101,8 +101,8 @@ public abstract record PageCommand
             ("keepRemove", 2) when TryInt(f[1], out var configId) => new RemoveKeep(configId),
             ("catalog", 1) => new SendCatalog(),
             ("station", 2) when StationView.Parse(f[1]) is { } kind => new StationList(kind),
-            // The grouped-by-location view of the same station: asked for
-            // with a trailing `1`.
+            // The same station, asked by a page that already holds a list:
+            // a trailing `1`.
             ("station", 3)
                 when f[2] == "1" && StationView.Parse(f[1]) is { } kind
                 => new StationList(kind, HasList: true),
@@ -219,8 +219,8 @@ public abstract record PageCommand
     public sealed record SendCatalog : PageCommand;
 
     /// <summary>
-    /// Switch the HUD to one station kind; <c>HasList</c> asks for the
-    /// grouped-by-location rows.
+    /// Switch the HUD to one station kind; <c>HasList</c> says the page
+    /// already holds a list.
     /// </summary>
     public sealed record StationList(StationKind Kind, bool HasList = false) : PageCommand;
 
